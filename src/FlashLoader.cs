@@ -5,7 +5,6 @@ using System.Collections;
 using System.Windows;
 using System.Text;
 using System.IO.Ports;
-using ZMODEM;
 
 namespace MisaRel
 {

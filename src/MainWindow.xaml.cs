@@ -537,7 +537,7 @@ namespace MisaRel
 
         private void TransferMasterFirmwareOnSerial()
         {
-            SerialPort serialPort=new SerialPort(GetPortName(), (int)GetBaudRate());
+            SerialPort serialPort=new SerialPort(GetPortName(), Convert.ToInt32(cmbBaudRate.Text));
             ZModemMaster = new ZModem(serialPort);
             ZModemMaster.BytesTransferedEvent += zModem_BytesTransferedEvent;
             ZModemMaster.ZModemTransfert(txtFWFileName.Text, 10);

@@ -13,6 +13,12 @@ namespace MisaRel
         {
         }
         /// <summary>
+        /// Keeps the serial port's own exception as the inner one.
+        /// </summary>
+        public UpdaterException(string message, Exception inner): base(message, inner)
+        {
+        }
+        /// <summary>
         /// Shows a modal box, so it must run where a WPF message box can be displayed and blocks
         /// until the operator dismisses it.
         /// </summary>
@@ -88,6 +94,62 @@ namespace MisaRel
         private const string errorMessage =
             "Attempting to write to a close serial port.";
         public SerialWriteToClosedPort(): base(errorMessage)
+        {
+        }
+    }
+    /// <summary>
+    /// The GPIB Slave's serial port errors below each keep the port's own exception.
+    /// </summary>
+    public class SlaveGPIBSerialPortUnauthorizedAccessException : UpdaterException
+    {
+        public SlaveGPIBSerialPortUnauthorizedAccessException(string message, Exception inner): base(message, inner)
+        {
+        }
+    }
+    public class SlaveGPIBSerialPortInvalidOperationException : UpdaterException
+    {
+        public SlaveGPIBSerialPortInvalidOperationException(string message, Exception inner): base(message, inner)
+        {
+        }
+    }
+    public class SerialPortArgumentOutOfRangeException : UpdaterException
+    {
+        public SerialPortArgumentOutOfRangeException(string message, Exception inner): base(message, inner)
+        {
+        }
+    }
+    public class SerialPortArgumentException : UpdaterException
+    {
+        public SerialPortArgumentException(string message, Exception inner): base(message, inner)
+        {
+        }
+    }
+    public class SerialPortIOException : UpdaterException
+    {
+        public SerialPortIOException(string message, Exception inner): base(message, inner)
+        {
+        }
+    }
+    public class SerialPortTimeoutException : UpdaterException
+    {
+        public SerialPortTimeoutException(string message, Exception inner): base(message, inner)
+        {
+        }
+    }
+    public class SerialPortArgumentNullException : UpdaterException
+    {
+        public SerialPortArgumentNullException(string message, Exception inner): base(message, inner)
+        {
+        }
+    }
+    /// <summary>
+    /// Raised when the GPIB Slave gives no proper reply after the maximum retry attempts.
+    /// </summary>
+    public class SerialPortImproperDeviceResponseException : UpdaterException
+    {
+        private const string errorMessage =
+            "The device did not respond properly after the maximum retry attempts.";
+        public SerialPortImproperDeviceResponseException(): base(errorMessage)
         {
         }
     }

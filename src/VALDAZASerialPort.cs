@@ -3,7 +3,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using ZModem;
 
 namespace MisaRel
 {
@@ -61,7 +60,7 @@ namespace MisaRel
                     ReadTo( expectedAcknowledge );
                     didWriteSuccessfully = true;
                 }
-                catch (TimeoutException)
+                catch (SerialTimeoutForAcknowledgement)
                 {
                     // The limit is checked before the counter is incremented, so with
                     // MaxRetryAttempts = 4 the command is written up to five times before giving
