@@ -13,12 +13,13 @@ namespace MisaRel.Tests
     public sealed class PtyPair : IDisposable
     {
         private readonly Process socat;
+        private readonly string folder;
         public string ProgramPort { get; }
         public SerialPort Unit { get; }
 
         public PtyPair()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "pty" + Guid.NewGuid().ToString("N"));
+            folder = Path.Combine(Path.GetTempPath(), "pty" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string a = Path.Combine(folder, "a"), b = Path.Combine(folder, "b");
             socat = Process.Start("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}");
@@ -45,6 +46,7 @@ namespace MisaRel.Tests
             Unit.Close();
             socat.Kill();
             socat.WaitForExit();
+            Directory.Delete(folder, true);
         }
     }
 }

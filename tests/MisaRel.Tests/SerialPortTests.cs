@@ -14,7 +14,7 @@ namespace MisaRel.Tests
         private const string remapRecord = ":030000030B4000AF";
 
         [Fact]
-        public void TransmitCommandReturnsOnAnEchoWithSuccessCode()
+        public async Task TransmitCommandReturnsOnAnEchoWithSuccessCode()
         {
             using (PtyPair pty = new PtyPair())
             using (xtrSerialPort sp = new xtrSerialPort(pty.ProgramPort, 9600))
@@ -27,12 +27,12 @@ namespace MisaRel.Tests
                 });
 
                 new FlashRemapper_219(sp).RemapFlash();
-                unit.Wait();
+                await unit;
             }
         }
 
         [Fact]
-        public void TransmitCommandResendsUntilTheReplyHoldsSuccessThenGivesUp()
+        public async Task TransmitCommandResendsUntilTheReplyHoldsSuccessThenGivesUp()
         {
             using (PtyPair pty = new PtyPair())
             using (xtrSerialPort sp = new xtrSerialPort(pty.ProgramPort, 9600))
@@ -46,7 +46,7 @@ namespace MisaRel.Tests
                     pty.Unit.Write(remapRecord + ".\r");
                 });
                 sp.transmitCommand(remapRecord);
-                unit.Wait();
+                await unit;
 
                 unit = Task.Run(() =>
                 {
@@ -57,12 +57,12 @@ namespace MisaRel.Tests
                     }
                 });
                 Assert.Throws<SerialPortImproperDeviceResponseException>(() => sp.transmitCommand(remapRecord));
-                unit.Wait();
+                await unit;
             }
         }
 
         [Fact]
-        public void SendSCPICommandReturnsTheUnitsReplyLine()
+        public async Task SendSCPICommandReturnsTheUnitsReplyLine()
         {
             using (PtyPair pty = new PtyPair())
             using (xtrSerialPort sp = new xtrSerialPort(pty.ProgramPort, 9600))
@@ -76,7 +76,7 @@ namespace MisaRel.Tests
                 });
 
                 Assert.Equal("VALDAZA,GPIB,1234,2.23,2020", sp.sendSCPICommand("*IDN?"));
-                unit.Wait();
+                await unit;
             }
         }
     }
@@ -87,7 +87,7 @@ namespace MisaRel.Tests
     public class VALDAZASerialPortTests
     {
         [Fact]
-        public void SendAndWaitForAckReturnsOnTheAckAndGivesUpWithoutOne()
+        public async Task SendAndWaitForAckReturnsOnTheAckAndGivesUpWithoutOne()
         {
             using (PtyPair pty = new PtyPair())
             using (VALDAZASerialPort sp = new VALDAZASerialPort(pty.ProgramPort, 19200))
@@ -100,7 +100,7 @@ namespace MisaRel.Tests
                     pty.Unit.Write("#01erase\r\n!");
                 });
                 sp.sendAndWaitForAck("#01erase\r", "#01erase\r\n!");
-                unit.Wait();
+                await unit;
 
                 Assert.Throws<SerialPortMaxRetriesException>(() => sp.sendAndWaitForAck("#01erase\r", "#01erase\r\n!"));
                 // The command went out five times: once and after each of the four retries.
@@ -109,7 +109,7 @@ namespace MisaRel.Tests
         }
 
         [Fact]
-        public void SendMessageCharacterByCharacterWaitsForEachEcho()
+        public async Task SendMessageCharacterByCharacterWaitsForEachEcho()
         {
             using (PtyPair pty = new PtyPair())
             using (VALDAZASerialPort sp = new VALDAZASerialPort(pty.ProgramPort, 19200))
@@ -128,7 +128,7 @@ namespace MisaRel.Tests
                 });
 
                 sp.sendMessageCharacterByCharacter("#01vers\r");
-                unit.Wait();
+                await unit;
             }
         }
 
