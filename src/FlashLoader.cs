@@ -86,7 +86,7 @@ namespace MisaRel
                 if (_SlaveFile != value)
                 {
                     _SlaveFile = value;
-                    notifyPropertyChanged("SlaveFile");
+                    notifyPropertyChanged("slaveFile");
                 }
             }
 

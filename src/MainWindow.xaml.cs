@@ -200,8 +200,8 @@ namespace MisaRel
                         string lable = hardware_rev[0];
                         string firmware_no = hardware_rev[1].TrimEnd();
                         //for software image version(5.01-1.56)
-                        deviceVersion = Convert.ToDouble(hardware_rev[0]);
-                        var firmware_no1 = Convert.ToDouble(hardware_rev[1].TrimEnd());
+                        deviceVersion = Convert.ToDouble(hardware_rev[0], System.Globalization.CultureInfo.InvariantCulture);
+                        var firmware_no1 = Convert.ToDouble(hardware_rev[1].TrimEnd(), System.Globalization.CultureInfo.InvariantCulture);
                         //justify label appearing on device package
                         if (deviceVersion < 5 && deviceVersion > 1)
                         {
@@ -286,14 +286,14 @@ namespace MisaRel
         /// <summary>
         /// This repeats the dispatch in btnFirmwareUpdate_Click without the image-type check.
         /// </summary>
-        private void fnFirmwareUpdate()
+        private async void fnFirmwareUpdate()
         {
             try
             {
                 System.Windows.MessageBox.Show("Please make sure that power to VALDAZA device is not interrupted, till the firmware update is complete", "VALDAZA Master Firmware Loader");
                 MasterTFTPFirmwareUpdateProgress.IsIndeterminate = true;
 
-                stopwatch.Start();
+                stopwatch.Restart();
                 if (radMaster.IsChecked == true)
                 {
                     if (radSerial.IsChecked == true)
@@ -302,7 +302,7 @@ namespace MisaRel
                     }
                     else if (radTCPIP.IsChecked == true)
                     {
-                        TransferMasterFirmwareOnTCP();
+                        await TransferMasterFirmwareOnTCP();
                     }
                 }
                 else if (radSlave.IsChecked == true)
@@ -313,7 +313,7 @@ namespace MisaRel
                     }
                     else if (radTCPIP.IsChecked == true)
                     {
-                        TransferSlaveFirmwareOnTCP();
+                        await TransferSlaveFirmwareOnTCP();
                     }
                 }
                 else if (radGPIBSlave.IsChecked == true)
@@ -324,7 +324,7 @@ namespace MisaRel
                     }
                     else if (radTCPIP.IsChecked == true)
                     {
-                        TransferGPIBSlaveFirmwareOnTCP();
+                        await TransferGPIBSlaveFirmwareOnTCP();
                     }
                 }
                 else
@@ -401,7 +401,7 @@ namespace MisaRel
             aboutwin.ShowDialog();
         }
 
-        private void btnFirmwareUpdate_Click(object sender, RoutedEventArgs e)
+        private async void btnFirmwareUpdate_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -471,7 +471,7 @@ namespace MisaRel
                 System.Windows.MessageBox.Show("Please make sure that power to VALDAZA device is not interrupted, till the firmware update is complete", "VALDAZA Master Firmware Loader");
                 MasterTFTPFirmwareUpdateProgress.IsIndeterminate = true;
                 
-                stopwatch.Start();
+                stopwatch.Restart();
                 if (radMaster.IsChecked == true)
                 {
                     if (radSerial.IsChecked == true)
@@ -480,7 +480,7 @@ namespace MisaRel
                     }
                     else if (radTCPIP.IsChecked == true)
                     {
-                        TransferMasterFirmwareOnTCP();
+                        await TransferMasterFirmwareOnTCP();
                     }
                 }
                 else if (radSlave.IsChecked == true)
@@ -491,7 +491,7 @@ namespace MisaRel
                     }
                     else if (radTCPIP.IsChecked == true)
                     {
-                        TransferSlaveFirmwareOnTCP();
+                        await TransferSlaveFirmwareOnTCP();
                     }
                 }
                 else if (radGPIBSlave.IsChecked == true)
@@ -502,7 +502,7 @@ namespace MisaRel
                     }
                     else if (radTCPIP.IsChecked == true)
                     {
-                        TransferGPIBSlaveFirmwareOnTCP();
+                        await TransferGPIBSlaveFirmwareOnTCP();
                     }
                 }
                 else
@@ -537,18 +537,17 @@ namespace MisaRel
 
         private void TransferMasterFirmwareOnSerial()
         {
-            SerialPort serialPort=new SerialPort(GetPortName(), Convert.ToInt32(cmbBaudRate.Text));
+            SerialPort serialPort=new SerialPort(GetPortName(), (int)GetBaudRate());
             ZModemMaster = new ZModem(serialPort);
             ZModemMaster.BytesTransferedEvent += zModem_BytesTransferedEvent;
             ZModemMaster.ZModemTransfert(txtFWFileName.Text, 10);
         }
 
         /// <summary>
-        /// Callers do not await this method. Their try/finally completes at the first await here,
-        /// so the indeterminate bar is cleared early. An exception after that point is raised on
-        /// the dispatcher, not in the caller's catch.
+        /// Callers await this method, so their catch reports its errors and their finally clears
+        /// the indeterminate bar when the update ends.
         /// </summary>
-        private async void TransferMasterFirmwareOnTCP()
+        private async Task TransferMasterFirmwareOnTCP()
         {
             if (IsValidIp(txtIPAddress.Text))
             {
@@ -663,7 +662,7 @@ namespace MisaRel
 
         }
 
-        private async void TransferSlaveFirmwareOnTCP()
+        private async Task TransferSlaveFirmwareOnTCP()
         {
             // The return value is not used. The call still refreshes the controller label and
             // saves the IP address and port before the bootloader check.
@@ -782,7 +781,7 @@ namespace MisaRel
                 _SerialPortProgrammer.RunWorkerAsync();
         }
 
-        private async void TransferGPIBSlaveFirmwareOnTCP()
+        private async Task TransferGPIBSlaveFirmwareOnTCP()
         {
             TCPConnectAndIdentifyDevice();    //Check the device is connected via TCP/IP
 
@@ -850,8 +849,8 @@ namespace MisaRel
                     {
                         OutputTransferStatus(transfer, "Accepting request from " + (client == null ? null : client.ToString()));
                         // Only the most recent stream is held in this field, and
-                        // transfer_OnFinished closes it.
-                        firmwareFile = new FileStream(path.FullName, FileMode.Open);
+                        // transfer_OnFinished or transfer_OnError closes it.
+                        firmwareFile = new FileStream(path.FullName, FileMode.Open, FileAccess.Read);
                         StartTransfer(transfer, firmwareFile);
                     }
                 }
@@ -889,6 +888,8 @@ namespace MisaRel
         private void transfer_OnError(ITftpTransfer transfer, TftpTransferError error)
         {
             OutputTransferStatus(transfer, "Error: " + error);
+            if (firmwareFile != null)
+                firmwareFile.Close();
         }
 
         private void transfer_OnFinished(ITftpTransfer transfer)
@@ -975,7 +976,7 @@ namespace MisaRel
                 string bootLoaderRevision = idnSplits[3].Trim(' ').ToLower().Replace("rev", "");
                 bootLoaderRevision = bootLoaderRevision.Substring(0, bootLoaderRevision.IndexOf('-'));
                 double version = 0;
-                double.TryParse(bootLoaderRevision.Trim(' '), out version);
+                double.TryParse(bootLoaderRevision.Trim(' '), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out version);
                 if (version >= 2)
                     returnValue = true;
                 else
@@ -1017,8 +1018,8 @@ namespace MisaRel
                     if (Dns.GetHostByName(hostName).AddressList != null)
                     {
                         // With several local addresses the user picks the one the unit should
-                        // fetch from. Cancelling the list returns before any file is copied or
-                        // command sent, but the TFTP server has already been started.
+                        // fetch from. Cancelling the list ends the update before any file is copied
+                        // or command sent, but the TFTP server has already been started.
                         if (Dns.GetHostByName(hostName).AddressList.Length > 1)
                         {
                             IPListWindow ipListWindow = new IPListWindow();
@@ -1031,7 +1032,10 @@ namespace MisaRel
                             if (ipListWindow.ShowDialog() == true)
                                 strHostIP = ipListWindow.IPAddressSelected;
                             else
-                                return;
+                            {
+                                serverClient.Close();
+                                throw new OperationCanceledException("No host address was chosen, so the firmware update was cancelled");
+                            }
                         }
                         else
                         {
@@ -1058,11 +1062,11 @@ namespace MisaRel
                 }
                 catch (ArgumentNullException e)
                 {
-
+                    throw new ArgumentNullException("The IP address of the device is empty", e);
                 }
                 catch (SocketException e)
                 {
-
+                    throw new IOException("Could not connect to the device to start the firmware update", e);
                 }
             });
         }
@@ -1197,9 +1201,9 @@ namespace MisaRel
                 return string.Empty;
         }
 
-        public UInt16 GetBaudRate()
+        public int GetBaudRate()
         {
-            return Convert.ToUInt16(cmbBaudRate.Text);
+            return Convert.ToInt32(cmbBaudRate.Text);
         }
 
         #region Private Functions

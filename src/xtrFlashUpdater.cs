@@ -33,10 +33,7 @@ namespace MisaRel
         public const string mimimumFlashVersionSupported = "2.21";
         public xtrSerialPort sp { get; set;}
         #region  Constructors 
-        /// <summary>
-        /// baudRate arrives as UInt16, so rates above 65535 cannot be passed in.
-        /// </summary>
-        public xtrFlashUpdater(string hexFileName, UInt16 baudRate, string comPort)
+        public xtrFlashUpdater(string hexFileName, int baudRate, string comPort)
         {
             this.hexFileName = hexFileName;
             this.baudRate = baudRate;
@@ -128,10 +125,10 @@ namespace MisaRel
             reader.BaseStream.Seek(0, SeekOrigin.Begin);
 
             // AsParallel does not keep file order, so the orderby is what makes the records go out
-            // sorted by address rather than in whatever order the threads finish. Lines whose
-            // fourth character is '2' are never sent.
+            // sorted by address rather than in whatever order the threads finish. Records of
+            // type 02 are never sent.
             var query = (from l in reader.AsEnumerable().AsParallel()
-                         where l.Length() != 0 && l[3] != '2' //we need non zero length with a char at index 3 that's not a 2
+                         where l.Length() != 0 && l[8] != '2' //we need non zero length with a record type (index 7-8) that's not 02
                          orderby l.Address() ascending
                          select l);
 
@@ -168,7 +165,7 @@ namespace MisaRel
             // Map the memory of the file by the address
             var query1 =
                 (from line in reader.AsEnumerable().AsParallel()
-                 where line.Length() != 0 && line[9] != '2'
+                 where line.Length() != 0 && line[8] != '2'
                  select new
                  {
                      address = line.Address(),
@@ -218,10 +215,10 @@ namespace MisaRel
         {
             uint num = uint.Parse(extension);
             // Old file suffixes map to minor versions as 2n-5, e.g. "13" gives 2*13-5 = 21, so
-            // "2.21"; "10" gives "2.15". n is unsigned, so inputs below 3 wrap around instead of
-            // going negative, and the minor is not zero-padded.
+            // "2.21"; "10" gives "2.15"; "04" gives "2.03". n is unsigned, so inputs below 3 wrap
+            // around instead of going negative.
             num = 2 * num - 5;
-            return String.Format("2.{0}", num);
+            return String.Format("2.{0:00}", num);
         }
         /// <summary>
         /// Returns the version number of the hex file
@@ -258,7 +255,7 @@ namespace MisaRel
             {
                 throw new NotSupportedException("This version of the hex file is not supported.");
             }
-            return (decimal.Parse((version)));
+            return (decimal.Parse((version), System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public void checkHexFileVersionRange(decimal version)
@@ -292,17 +289,16 @@ namespace MisaRel
             {
                 throw new NotSupportedException(String.Format("Firmware versions before {0} are not supported by the flash updater.", mimimumFlashVersionSupported));
             }
-            decimal fwVersion = decimal.Parse(idnMatch.Groups["version"].Value);
+            decimal fwVersion = decimal.Parse(idnMatch.Groups["version"].Value, System.Globalization.CultureInfo.InvariantCulture);
             //old firmware - not allowed due to address shift and programming incompatibilities (mostly an issue with IAP)
-            if (fwVersion < decimal.Parse(mimimumFlashVersionSupported))
+            if (fwVersion < decimal.Parse(mimimumFlashVersionSupported, System.Globalization.CultureInfo.InvariantCulture))
             {
                 throw new NotSupportedException(String.Format("Firmware versions before {0} are not supported by the flash updater.", mimimumFlashVersionSupported));
             }
             else
             {
-                // The range check is applied to the device's version here, so a device reporting
-                // above 3.00 is rejected as well.
-                checkHexFileVersionRange(fwVersion);
+                // The hex file's version must lie in the supported range.
+                checkHexFileVersionRange(hexFileVersion);
             }
             // An equal version passes. Only a hex file older than the device is refused.
             if (fwVersion > hexFileVersion)
@@ -333,7 +329,7 @@ namespace MisaRel
                     // Case labels are matched exactly, and their order in the switch does not
                     // matter. Any other version above 2.14 falls through with no adjustment. A
                     // version that is not a decimal number throws from decimal.Parse.
-                    if(decimal.Parse(version) <= decimal.Parse("2.14"))
+                    if(decimal.Parse(version, System.Globalization.CultureInfo.InvariantCulture) <= decimal.Parse("2.14", System.Globalization.CultureInfo.InvariantCulture))
                     {
                         throw new NotSupportedException("Firmware can only be ugraded from version 2.19 using this updater.");
                     }
@@ -407,7 +403,7 @@ namespace MisaRel
                 // The port created here is kept in sp, and the public programFlash and verifyFlash
                 // use it. eraseFlash must therefore run first, and the port stays open until
                 // verifyFlash closes it.
-                sp = new xtrSerialPort(comPort, (ushort)baudRate);
+                sp = new xtrSerialPort(comPort, baudRate);
             }
             catch (System.IO.IOException e)
             {
@@ -523,7 +519,8 @@ namespace MisaRel
 
             using (StreamReader sr = fileStream.OpenText())
             {
-                verifyFlash(sr, sp);
+                if (!verifyFlash(sr, sp))
+                    throw new InvalidDataException("The flash on the device does not match the hex file");
             }
             try
             {

@@ -29,7 +29,7 @@ namespace MisaRel
         /// <summary>
         /// Parity, data bits and stop bits are fixed; only the port name and baud rate vary.
         /// </summary>
-        public xtrSerialPort(string comPort, UInt16 baudRate): base(comPort, baudRate, parity, dataBits, stopBits)
+        public xtrSerialPort(string comPort, int baudRate): base(comPort, baudRate, parity, dataBits, stopBits)
         {
             this.Encoding = System.Text.Encoding.ASCII;
             this.Handshake = Handshake.None;
