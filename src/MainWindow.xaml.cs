@@ -409,28 +409,28 @@ namespace MisaRel
                 // when missing. Existing files there are used as they are.
                 string exeLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                string zipPath1 = exeLocation+"\\file.exe";
-                if (!File.Exists(zipPath1))
+                string fileUtilityPath = exeLocation+"\\file.exe";
+                if (!File.Exists(fileUtilityPath))
                 {
-                    File.WriteAllBytes(zipPath1, Properties.Resources.file);
+                    File.WriteAllBytes(fileUtilityPath, Properties.Resources.file);
                 }
 
-                string zipPath2 = exeLocation + "\\libgnurx-0.dll";
-                if (!File.Exists(zipPath2))
+                string libgnurxPath = exeLocation + "\\libgnurx-0.dll";
+                if (!File.Exists(libgnurxPath))
                 {
-                    File.WriteAllBytes(zipPath2, Properties.Resources.libgnurx_0);
+                    File.WriteAllBytes(libgnurxPath, Properties.Resources.libgnurx_0);
                 }
 
-                string zipPath3 = exeLocation + "\\libmagic-1.dll";
-                if (!File.Exists(zipPath3))
+                string libmagicPath = exeLocation + "\\libmagic-1.dll";
+                if (!File.Exists(libmagicPath))
                 {
-                    File.WriteAllBytes(zipPath3, Properties.Resources.libmagic_1);
+                    File.WriteAllBytes(libmagicPath, Properties.Resources.libmagic_1);
                 }
 
-                string zipPath4 = exeLocation + "\\magic.mgc";
-                if (!File.Exists(zipPath4))
+                string magicDatabasePath = exeLocation + "\\magic.mgc";
+                if (!File.Exists(magicDatabasePath))
                 {
-                    File.WriteAllBytes(zipPath4, Properties.Resources.magic);
+                    File.WriteAllBytes(magicDatabasePath, Properties.Resources.magic);
                 }
 
                 Process cmd = new Process();
@@ -439,13 +439,13 @@ namespace MisaRel
                 // With UseShellExecute false, the bare name "file.exe" is resolved by
                 // CreateProcess. That search starts with the directory the running application was
                 // loaded from.
-                ProcessStartInfo starinfo = new ProcessStartInfo("file.exe", filename)
+                ProcessStartInfo startInfo = new ProcessStartInfo("file.exe", filename)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     CreateNoWindow = true
                 };
-                cmd.StartInfo = starinfo;
+                cmd.StartInfo = startInfo;
                 cmd.Start();
 
                 // ReadToEnd returns only when the utility closes its output, so the whole

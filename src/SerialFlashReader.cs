@@ -6,7 +6,7 @@ namespace MisaRel
 {
     public static class SerialFlashReader
     {
-        public static xtrFlashUpdater _fu;
+        public static xtrFlashUpdater _flashUpdater;
         private const ushort _addressIncrement = 128;
         private const ushort _addressPerRead = 16;
         public static IEnumerable<string> AsEnumerable( this xtrSerialPort sp)
@@ -31,16 +31,16 @@ namespace MisaRel
                 var response = sp.ReadLine();
                 // Each block is expected to come back as eight lines, one per 16 addresses, and a
                 // missing line ends in a read timeout.
-                for(ushort go = 0;go != 8; go ++)
+                for(ushort lineIndex = 0;lineIndex != 8; lineIndex ++)
                 {
                     string line = sp.ReadLine().TrimEnd(control_characters);
                     yield return line;
                 }
                 address += _addressIncrement;
-                // The percentage is scaled against 65535, so it nears but does not reach 100; _fu
-                // must be set before enumerating or this throws.
+                // The percentage is scaled against 65535, so it nears but does not reach 100;
+                // _flashUpdater must be set before enumerating or this throws.
                 var percentTotal = ((decimal)address * 100) / 65535;
-                _fu.verifyPercentDone = (Int32)percentTotal;
+                _flashUpdater.verifyPercentDone = (Int32)percentTotal;
             }
         }
     }

@@ -30,7 +30,7 @@ namespace MisaRel
         /// </summary>
         public const UInt32 flashSectors = flashSize / flashSectorSize;
         public const Visibility defaultVisibility = System.Windows.Visibility.Hidden;
-        public const string mimimumFlashVersionSupported = "2.21";
+        public const string minimumFlashVersionSupported = "2.21";
         public xtrSerialPort sp { get; set;}
         #region  Constructors 
         public xtrFlashUpdater(string hexFileName, int baudRate, string comPort)
@@ -132,13 +132,13 @@ namespace MisaRel
                          orderby l.Address() ascending
                          select l);
 
-            string[] linstructions = query.ToArray();
+            string[] instructions = query.ToArray();
 
-            int max = linstructions.Length; //total length of that instruction
+            int max = instructions.Length; //total length of that instruction
             int count = 0;
 
-            //Write linstructions to flash
-            foreach (string instruction in linstructions)
+            //Write instructions to flash
+            foreach (string instruction in instructions)
             {
                 //send command
                 sp.transmitCommand(instruction);
@@ -158,12 +158,12 @@ namespace MisaRel
         {
             // This is assigned before the queries are built, so the device read can reach this
             // updater.
-            SerialFlashReader._fu = this;
+            SerialFlashReader._flashUpdater = this;
 
             // Seek the head of the file
             reader.BaseStream.Seek(0, SeekOrigin.Begin);
             // Map the memory of the file by the address
-            var query1 =
+            var hexFileMemory =
                 (from line in reader.AsEnumerable().AsParallel()
                  where line.Length() != 0 && line[8] != '2'
                  select new
@@ -178,7 +178,7 @@ namespace MisaRel
              }));
 
             // Map the memory of the device by the address 
-            var query2 =
+            var deviceMemory =
                 (from serial_line in sp.AsEnumerable().AsParallel()
                  select new
                  {
@@ -195,7 +195,7 @@ namespace MisaRel
 
             // Bytes are matched by address, so addresses that appear on only one side are never
             // compared. If either side yields nothing, the join is empty and the result is true.
-            var verifyquery = query1.Join(query2,
+            var verifyquery = hexFileMemory.Join(deviceMemory,
                   hex => hex.address,
                   serial => serial.address,
                   (hex, serial) => new { hex, serial })
@@ -232,12 +232,12 @@ namespace MisaRel
         {
             // Only names ending "NpNN.hex" or "4370370-NN.hex" are accepted, e.g. "3p00.hex" gives
             // 3.00. The match is case-sensitive, so ".HEX" throws NotSupportedException.
-            Regex PleaseNoMoreP_Updates = new Regex(@".*(?<version_major>\d)p(?<version_minor>\d\d)\.hex$"); // for version xp00
+            Regex NewVersion = new Regex(@".*(?<version_major>\d)p(?<version_minor>\d\d)\.hex$"); // for version xp00
             Regex OldVersion = new Regex(@"4370370-(?<version>\d\d)\.hex$"); // for version 2.21 (or lower)
             string version;
             string fileName = new FileInfo(hexFileName).Name; //filename of the hex file (not full path)
             Match oldFormatCompatibleMatch = OldVersion.Match(fileName);
-            Match newFormatCompatibleMatch = PleaseNoMoreP_Updates.Match(fileName);
+            Match newFormatCompatibleMatch = NewVersion.Match(fileName);
 
             // The old pattern is tried first. Its result goes through convertOldFormatToVersion
             // rather than being read directly.
@@ -287,13 +287,13 @@ namespace MisaRel
             // old.
             if (!idnMatch.Success)
             {
-                throw new NotSupportedException(String.Format("Firmware versions before {0} are not supported by the flash updater.", mimimumFlashVersionSupported));
+                throw new NotSupportedException(String.Format("Firmware versions before {0} are not supported by the flash updater.", minimumFlashVersionSupported));
             }
             decimal fwVersion = decimal.Parse(idnMatch.Groups["version"].Value, System.Globalization.CultureInfo.InvariantCulture);
             //old firmware - not allowed due to address shift and programming incompatibilities (mostly an issue with IAP)
-            if (fwVersion < decimal.Parse(mimimumFlashVersionSupported, System.Globalization.CultureInfo.InvariantCulture))
+            if (fwVersion < decimal.Parse(minimumFlashVersionSupported, System.Globalization.CultureInfo.InvariantCulture))
             {
-                throw new NotSupportedException(String.Format("Firmware versions before {0} are not supported by the flash updater.", mimimumFlashVersionSupported));
+                throw new NotSupportedException(String.Format("Firmware versions before {0} are not supported by the flash updater.", minimumFlashVersionSupported));
             }
             else
             {
@@ -322,7 +322,7 @@ namespace MisaRel
                 case "2.19":
                     adjust_2_19_firmware(sp);
                     break;
-                case mimimumFlashVersionSupported:
+                case minimumFlashVersionSupported:
                     adjust_2_19_firmware(sp);
                     break;
                 default:
