@@ -222,7 +222,7 @@ namespace MisaRel
             {
 
                 var keyLine = new StringBuilder(100);
-                fileLength = (decimal)sr.BaseStream.Length;
+                fileLength = sr.BaseStream.Length;
                 // One percent of the file size. With 5000 bytes, divdAmt is 50, so position 2500
                 // gives 50%. An empty file never enters the loop, so a zero divdAmt is never
                 // divided by.
@@ -262,7 +262,7 @@ namespace MisaRel
 
                     // BaseStream.Position counts what the reader has buffered, so progress runs
                     // ahead of the lines sent, in buffer-sized steps.
-                    slavePercentDone = (int)((decimal)sr.BaseStream.Position / divdAmt);
+                    slavePercentDone = (int)(sr.BaseStream.Position / divdAmt);
                 }
             }
             finally
@@ -382,7 +382,7 @@ namespace MisaRel
                 var errorBuilder = new StringBuilder();
                 for (ushort i = 0; i != errorStringList.Count; i++)
                 {
-                    errorBuilder.AppendFormat("{0}) {1}\n", i + 1, (string)errorStringList[i]);
+                    errorBuilder.AppendFormat("{0}) {1}\n", i + 1, errorStringList[i]);
                 }
                 errorBuilder.Remove(errorBuilder.Length - 1, 1);
                 errorString = errorBuilder.ToString();

@@ -435,7 +435,7 @@ namespace MisaRel
 
                 Process cmd = new Process();
                 // Quoting keeps a path with spaces as one argument.
-                string filename = "\"" + txtFWFileName.Text.ToString() + "\"";
+                string filename = "\"" + txtFWFileName.Text + "\"";
                 // With UseShellExecute false, the bare name "file.exe" is resolved by
                 // CreateProcess. That search starts with the directory the running application was
                 // loaded from.
@@ -537,7 +537,7 @@ namespace MisaRel
 
         private void TransferMasterFirmwareOnSerial()
         {
-            SerialPort serialPort=new SerialPort(GetPortName(), (int)GetBaudRate());
+            SerialPort serialPort=new SerialPort(GetPortName(), GetBaudRate());
             ZModemMaster = new ZModem(serialPort);
             ZModemMaster.BytesTransferedEvent += zModem_BytesTransferedEvent;
             ZModemMaster.ZModemTransfert(txtFWFileName.Text, 10);

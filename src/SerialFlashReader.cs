@@ -28,7 +28,7 @@ namespace MisaRel
                 r.recordData.Enqueue('0');
                 sp.Write(r.AsString());
                 // The first line back is read and discarded before the eight data lines.
-                var response = sp.ReadLine();
+                sp.ReadLine();
                 // Each block is expected to come back as eight lines, one per 16 addresses, and a
                 // missing line ends in a read timeout.
                 for(ushort lineIndex = 0;lineIndex != 8; lineIndex ++)

@@ -85,11 +85,9 @@ namespace MisaRel
             // Non-ASCII characters become '?' here, so their echo is matched against '?' rather
             // than the original character.
             Byte[] commandArray = new ASCIIEncoding().GetBytes(text);
-            UInt16 immediateRebootAttemps = 0;
             UInt16 currentTextIndex = 0;
             UInt16 currentRetryAttempts = 0;
 
-            immediateRebootAttemps = 0;
             // An empty string sends nothing and returns at once. Progress is compared with
             // text.Length, so one ASCII byte per character is assumed.
             while (currentTextIndex != text.Length)

@@ -44,7 +44,7 @@ namespace MisaRel
         {
             // The record type is sent as two nibbles with a fixed leading zero, so types must stay
             // below 16 to print as one hex digit.
-            return new byte[]{0x00,(byte)(int)rt};
+            return new byte[]{0x00,(byte)rt};
         }
         public static byte[] writeSubfunctionsToByteArray(miscellaneousWriteSubfunctions sub)
         {

@@ -67,7 +67,6 @@ namespace MisaRel
         {
             //program big endian format. Writing a one word flash type
             //to EE_Block_Number. We write bytes: 0x03 0x00 0x00 0x03 0x0B
-            var FlashRemapper = new FlashRemapper_219(null);
             ushort[] records = { 0x03, 0x00, 0x00, 0x03, 0x0B, 0x00, 0x00, 0x00 };
             //get the checksum for the set commands we want to sent
             ushort checksum = ChecksumCalculator.GetChecksum(records, 0, (ushort)(records.Length - 1));
@@ -79,7 +78,7 @@ namespace MisaRel
             string command_out = string.Empty;
             foreach (ushort num in records)
             {
-                string temp_string = Convert.ToString(num.ToString("X")); //number in hex
+                string temp_string = num.ToString("X"); //number in hex
 
                 // Every value here is at most 0xFF, so padding single digits gives exactly two hex
                 // characters per byte.
@@ -103,7 +102,7 @@ namespace MisaRel
             command_out = string.Empty;
             foreach (ushort num in records)
             {
-                string temp_string = Convert.ToString(num.ToString("X")); //number in hex
+                string temp_string = num.ToString("X"); //number in hex
 
                 if (temp_string.Length == 1) //checks to see if the number is only one character (more than 1, it is a byte)
                 {
@@ -143,7 +142,7 @@ namespace MisaRel
                 //send command
                 sp.transmitCommand(instruction);
                 //update progress bar
-                programPercentDone = (int)((float)(100.0f * ++count / max));
+                programPercentDone = (int)(100.0f * ++count / max);
             }
             //send shutdown command
             sp.transmitCommand(":00000001FF");

@@ -87,7 +87,6 @@ namespace MisaRel
         //This method writes to the COM port, wrapper for base class
         public new void Write(string text)
         {
-            TimeSpan WaitTime = TimeSpan.FromMilliseconds(100);
             if(NewLineForWrite)
                 text += "\r";
             try
