@@ -328,7 +328,7 @@ namespace MisaRel
                     // Case labels are matched exactly, and their order in the switch does not
                     // matter. Any other version above 2.14 falls through with no adjustment. A
                     // version that is not a decimal number throws from decimal.Parse.
-                    if(decimal.Parse(version, System.Globalization.CultureInfo.InvariantCulture) <= decimal.Parse("2.14", System.Globalization.CultureInfo.InvariantCulture))
+                    if(decimal.Parse(version, System.Globalization.CultureInfo.InvariantCulture) <= 2.14m)
                     {
                         throw new NotSupportedException("Firmware can only be ugraded from version 2.19 using this updater.");
                     }
